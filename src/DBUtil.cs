@@ -175,6 +175,7 @@ namespace de.ZentaVia.DALUtil
         public static object GetValue(IDataReader dr, String Spalte)
         {
             object result = null;
+            if (dr[Spalte] != DBNull.Value) result = dr[Spalte];
             return result;
         }
     }//End of CLASS DBUtil
