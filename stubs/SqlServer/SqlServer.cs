@@ -162,6 +162,7 @@ public class SqlServer
         bool schemaOnly = sql.Contains("FMTONLY ON"), browse = sql.Contains("NO_BROWSETABLE ON");
         sql = Regex.Replace(sql, @"SET \w+ O(N|FF);", "");
         int affected = -1;
+        Match change = Regex.Match(sql, @"^\s*(insert|update|delete)\s+(into\s+|from\s+)?\[?(\w+)", RegexOptions.IgnoreCase);
         if (sql.Contains("SqlQueryNotificationService-")) Broker(sql, ps);
         else if (sql.Contains("is_broker_enabled")) Result(new[] { "is_broker_enabled" }, new byte[] { 0x68 }, new List<object[]> { new object[] { true } }, null, null);
         else try
@@ -201,7 +202,6 @@ public class SqlServer
                     } while (r.NextResult());
                     affected = r.RecordsAffected;
                 }
-                Match change = Regex.Match(sql, @"^\s*(insert|update|delete)\s+(into\s+|from\s+)?\[?(\w+)", RegexOptions.IgnoreCase);
                 foreach (var sub in subscriptions.Where(x => change.Success && affected > 0 && x.Value.Contains(change.Groups[3].Value, StringComparer.OrdinalIgnoreCase)).ToList())
                 {
                     subscriptions.Remove(sub.Key);
@@ -216,7 +216,7 @@ public class SqlServer
             Done(2, 0);
             return;
         }
-        Done(affected < 0 ? 0 : 0x10, affected);
+        Done(change.Success ? 0x10 : 0, affected); // a row count for INSERT, UPDATE and DELETE only
     }
 
     void Result(string[] names, byte[] types, List<object[]> rows, DataTable schema, List<string> tables)
