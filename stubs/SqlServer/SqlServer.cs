@@ -202,7 +202,7 @@ public class SqlServer
                     } while (r.NextResult());
                     affected = r.RecordsAffected;
                 }
-                foreach (var sub in subscriptions.Where(x => change.Success && affected > 0 && x.Value.Contains(change.Groups[3].Value, StringComparer.OrdinalIgnoreCase)).ToList())
+                if (change.Success && affected > 0) foreach (var sub in subscriptions.Where(x => x.Value.Contains(change.Groups[3].Value, StringComparer.OrdinalIgnoreCase)).ToList())
                 {
                     subscriptions.Remove(sub.Key);
                     messages.Add("<QueryNotification xmlns=\"" + QueryNotification + "\" type=\"change\" source=\"data\" info=\"" + change.Groups[1].Value.ToLower()
