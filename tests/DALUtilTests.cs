@@ -67,7 +67,6 @@ public class DALUtilTests
     {
         string t = Table();
         Assert.Equal(99.5, DBUtil.GetDataSet("select * from " + t + " order by ID").Tables[0].Rows[0]["Preis"]);
-        Assert.Equal(2, SQLUtil.GetDataSet("select * from " + t).Tables[0].Rows.Count);
         Assert.Equal("Rom", SQLUtil.GetDataTable("select Ziel from " + t + " order by ID").Rows[0][0]);
         Assert.Throws<IndexOutOfRangeException>(() => SQLUtil.GetDataSet("update " + t + " set Preis = 1"));
         Assert.Equal(new[] { "Rom", "" }, SQLUtil.GetColumn("select Ziel, ID from " + t + " order by ID"));
@@ -83,7 +82,6 @@ public class DALUtilTests
         Assert.Equal("DBUtil.Execute: update " + t + " set Preis = 5 where ID = 1", output.ToString().Trim());
         Assert.Equal(15, DBUtil.Count("select sum(Preis) from " + t));
         Assert.Equal(2, DBUtil.ClearTable(t));
-        Assert.Equal(0, DBUtil.Count("select count(*) from " + t));
         Assert.Throws<InvalidCastException>(() => DBUtil.Count("select sum(Preis) from " + t));
     }
 

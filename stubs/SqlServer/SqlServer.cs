@@ -75,7 +75,6 @@ public class SqlServer
                     size = r.ReadInt32();
                     Token(0xAD, () => { w.Write(new byte[] { 1, 0x74, 0, 0, 4 }); BStr("SqlServer"); w.Write(new byte[] { 11, 0, 0, 0 }); });
                     Token(0xE3, () => { w.Write(new byte[] { 7, 5 }); w.Write(Collation); w.Write((byte)0); });
-                    Token(0xE3, () => { w.Write((byte)4); BStr(size.ToString()); BStr("4096"); });
                     Done(0, 0);
                 }
                 else if (h[0] == 1) Execute(Headers(r), Encoding.Unicode.GetString(r.ReadBytes((int)m.Length)), new Dictionary<string, object>());
