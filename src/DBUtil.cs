@@ -111,7 +111,7 @@ namespace de.ZentaVia.DALUtil
         {
             DbConnection conn = GetConnection();
             DbCommand comm = GetCommand(SQL, conn);
-            DbDataReader reader = comm.ExecuteReader();
+            DbDataReader reader = comm.ExecuteReader(CommandBehavior.CloseConnection);
             return reader;
         }
 
@@ -138,8 +138,9 @@ namespace de.ZentaVia.DALUtil
             Console.WriteLine("DBUtil.Execute: " + SQL);
             DbConnection conn = GetConnection();
             DbCommand comm = GetCommand(SQL, conn);
-            long rows = comm.ExecuteNonQuery();
-            conn.Close();
+            long rows;
+            try { rows = comm.ExecuteNonQuery(); }
+            finally { conn.Close(); }
             return rows;
         }
 
@@ -159,6 +160,7 @@ namespace de.ZentaVia.DALUtil
             // when Update runs.
             cmdB.DataAdapter = adapter;
             adapter.Update(ds);
+            adapter.SelectCommand.Connection.Close();
         }
 
         public static long Count(string SQL)
@@ -167,6 +169,7 @@ namespace de.ZentaVia.DALUtil
             DbConnection conn = GetConnection();
             DbCommand comm = GetCommand(SQL, conn);
             object ergebnis = comm.ExecuteScalar();
+            conn.Close();
             // A null scalar becomes 0; a DBNull makes the conversion throw.
             result = Convert.ToInt64(ergebnis);
             return result;

@@ -25,7 +25,7 @@ namespace de.ZentaVia.DALUtil
             command.CommandText = SQL;
             // The connection stays open after return and is only released through the reader, so
             // callers must close the reader.
-            SqlDataReader reader = command.ExecuteReader();
+            SqlDataReader reader = command.ExecuteReader(CommandBehavior.CloseConnection);
             return reader;
         }
 
@@ -73,8 +73,9 @@ namespace de.ZentaVia.DALUtil
             comm.CommandText = SQL;
             // ExecuteNonQuery returns -1 for statements that report no row count, so callers can
             // see -1.
-            long rows = comm.ExecuteNonQuery();
-            conn.Close();
+            long rows;
+            try { rows = comm.ExecuteNonQuery(); }
+            finally { conn.Close(); }
             return rows;
         }
 
@@ -88,6 +89,7 @@ namespace de.ZentaVia.DALUtil
             // needs a primary key or unique column.
             SqlCommandBuilder sCmdBuilder = new SqlCommandBuilder(sda);
             sda.Update(ds);
+            conn.Close();
         }
 
         public static long Count(string SQL)
@@ -97,6 +99,7 @@ namespace de.ZentaVia.DALUtil
             SqlCommand comm = conn.CreateCommand();
             comm.CommandText = SQL;
             object result = comm.ExecuteScalar();
+            conn.Close();
             // Convert.ToInt64 turns a null scalar (no rows) into 0, while DBNull throws.
             return Convert.ToInt64(result);
         }
@@ -116,9 +119,9 @@ namespace de.ZentaVia.DALUtil
             // notifications.
             SqlDependency.Start(conn.ConnectionString);
             Console.WriteLine("SQLUtil.Dependency: " + SQL);
-            // The query has to be executed for the subscription to register; the reader itself is
-            // discarded.
-            comm.ExecuteReader();
+            // The query has to be executed for the subscription to register; the reader is
+            // closed at once.
+            comm.ExecuteReader(CommandBehavior.CloseConnection).Close();
             return dep;
         }
     }//End of SQLUtil

@@ -44,8 +44,8 @@ public class DALUtilTests
     [Fact]
     public void ConnectionsOpen()
     {
-        Assert.Equal(ConnectionState.Open, DBUtil.GetConnection().State);
-        Assert.Equal(ConnectionState.Open, DBUtil.GetConnection(DBUtil.CurrentConnString).State);
+        using (var conn = DBUtil.GetConnection()) Assert.Equal(ConnectionState.Open, conn.State);
+        Assert.Equal(ConnectionState.Open, DBUtil.GetConnection("Data Source=127.0.0.1,14330").State);
         Assert.Equal(ConnectionState.Open, DBUtil.GetConfiguredConnection().State);
     }
 
@@ -57,9 +57,12 @@ public class DALUtilTests
         Assert.True(reader.Read());
         Assert.Null(DBUtil.GetValue(reader, "Ziel"));
         Assert.Equal(10.0, DBUtil.GetValue(reader, "Preis"));
+        reader.Close();
         SqlDataReader sqlReader = SQLUtil.GetReader("select Ziel from " + t + " order by ID");
         Assert.True(sqlReader.Read());
         Assert.Equal("Rom", sqlReader.GetString(0));
+        sqlReader.Close();
+        Assert.Equal(2, SQLUtil.Count("select count(*) from " + t));
     }
 
     [Fact]
