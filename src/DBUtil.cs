@@ -165,14 +165,12 @@ namespace de.ZentaVia.DALUtil
 
         public static long Count(string SQL)
         {
-            long result = 0;
             DbConnection conn = GetConnection();
             DbCommand comm = GetCommand(SQL, conn);
             object ergebnis = comm.ExecuteScalar();
             conn.Close();
             // A null scalar becomes 0; a DBNull makes the conversion throw.
-            result = Convert.ToInt64(ergebnis);
-            return result;
+            return Convert.ToInt64(ergebnis);
         }
 
         public static object GetValue(IDataReader dr, String Spalte)
